@@ -188,6 +188,14 @@ namespace FTDI_UTILITY
 
         #endregion
 
+        /// <summary>
+        /// Raw clock divisors: 60 MHz / ((1 + 299) x 2) = 100 kHz.
+        /// </summary>
+        public enum FT_I2C_Speed
+        {
+            I2C_Speed_100KHz = 299,
+        }
+
         #endregion
 //---------------------------------------------------------
         #region Globle Variable
