@@ -92,6 +92,10 @@ namespace benqCMD
             {
                 setMatrixRaw(args[1]);
             }
+            else if (args[0] == "setMatrixRaw1")
+            {
+                setMatrixRaw1(args[1]);
+            }
             else if (args[0] == "getMatrix")
             {
                 getMatrix(args[1]);
@@ -616,6 +620,15 @@ namespace benqCMD
         {
             byte[] gainsArray = { 100, 100, 100 };
             int offset = 0;
+            for (int tries = 0; tries < 5; ++tries)
+            {
+                if (DDCCI.Get_CalModeRGBGain(out gainsArray) == true)
+                {
+                    System.Threading.Thread.Sleep(300);
+                    break;
+                }
+                System.Threading.Thread.Sleep(DELAY_BETWEEN_TRIES);
+            }
             writeByteArray(gainsArray);   // data will return in mCacheFile
             return 0;
         }
@@ -632,8 +645,13 @@ namespace benqCMD
 
             for (int tries = 0; tries < 5; ++tries)
             {
-                success = true;
-                break;
+                if (DDCCI.Set_CalModeRGBGain(wordAry) == true)
+                {
+                    System.Threading.Thread.Sleep(300);
+                    success = true;
+                    break;
+                }
+                System.Threading.Thread.Sleep(DELAY_BETWEEN_TRIES);
             }
             writeBool(success);
             return 0;
