@@ -5,7 +5,6 @@
  * GetRxBytesAvailable and Read, and Purge drops them. The chip's I2C bus carries a 24-series EEPROM
  * at 0xA0 and a DDC/CI display at 0x6E (I2CBus.cs).
  */
-using System;
 using System.Collections.Generic;
 
 namespace FTD2XX_NET
