@@ -61,10 +61,12 @@ public class BenqCmdTests
     [Theory]
     [InlineData("setBrightness", "getBrightness", "33", "33")]
     [InlineData("setGains", "getGains", "80 81 82", "80 81 82")]
-    [InlineData("setMatrix", "getMatrix", "1.5\n0.25\n-0.125\n0\n1\n0\n0\n0\n0.5", "0.5 0.25 -0.125 0 0 0 0 0 -0.5")]
-    // getMatrix reads the bytes in setMatrix's layout: 64 goes out as 0x00 0x40, read as 0.5
-    [InlineData("setMatrixRaw", "getMatrix", "64\n0\n0\n0\n0\n0\n0\n0\n0", "0.5 0 0 0 0 0 0 0 0")]
-    [InlineData("setMatrixRaw1", "getMatrix", "0\n0.25\n0\n0\n0\n0\n0\n0\n0", "0 0.5 0 0 0 0 0 0 0")]
+    [InlineData("setMatrix", "getMatrix", "1.5\n0.25\n-0.125\n0\n1\n0\n0\n0\n0.5", "1.5 0.25 -0.125 0 1 0 0 0 0.5")]
+    // a magnitude of one after the diagonal's offset keeps its sign
+    [InlineData("setMatrix", "getMatrix", "0\n-1\n0\n0\n1\n0\n0\n0\n1", "0 -1 0 0 1 0 0 0 1")]
+    // getMatrix reads the bytes in setMatrix's layout: 64 goes out as 0x00 0x40, read as 0.5 (plus 1 on the diagonal)
+    [InlineData("setMatrixRaw", "getMatrix", "64\n0\n0\n0\n0\n0\n0\n0\n0", "1.5 0 0 0 1 0 0 0 1")]
+    [InlineData("setMatrixRaw1", "getMatrix", "0\n0.25\n0\n0\n0\n0\n0\n0\n0", "1 0.5 0 0 1 0 0 0 1")]
     public void SetValueIsReadBackByTheNextRun(string set, string get, string value, string expected)
     {
         Assert.Equal("1", Command(set, value));
@@ -72,11 +74,11 @@ public class BenqCmdTests
     }
 
     [Fact]
-    public void ClearGamutMatrixZeroesIt()
+    public void ClearGamutMatrixResetsItToIdentity()
     {
         Command("setMatrix", "0.5\n0.25\n0\n0\n1\n0\n0\n0\n1");
         Command("clearGamutMatrix", "0");
-        Assert.Equal("0 0 0 0 0 0 0 0 0", Command("getMatrix", "x"));
+        Assert.Equal("1 0 0 0 1 0 0 0 1", Command("getMatrix", "x"));
     }
 
     [Fact]
@@ -92,6 +94,9 @@ public class BenqCmdTests
     [Theory]
     [InlineData("setLUTPage", "1\n10\n2052\n128\n3\n0\nABCD", "setLUTPage error: idx out of range:3")]
     [InlineData("getLUTPages", "", "getLUTPages error: empty string")]
+    // 2052 entries of 128 fill pages 0 to 16: the monitor refuses page 17, alone or before a good page
+    [InlineData("setLUTPage", "1\n10\n2052\n128\n1\n17\nABCD", "post gamma failure...")]
+    [InlineData("setLUTPages", "1\n10\n2052\n128\n1\n17\nABCD_1\n10\n2052\n128\n1\n16\nABCD", "post gamma failure...")]
     public void BadLutListIsRefused(string command, string value, string error)
     {
         Assert.Equal("0", Command(command, value));

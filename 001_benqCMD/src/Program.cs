@@ -210,6 +210,8 @@ namespace benqCMD
             catch(System.FormatException fe)
             {
                 Elog("***error: parsing setCalibrationModeIndex failed\n");
+                writeBool(false);
+                return -1;
             }
             for (nTry = 0; nTry < 5; ++nTry)
             {
@@ -237,6 +239,8 @@ namespace benqCMD
             catch (System.FormatException fe)
             {
                 Elog("***error: parsing setCalibrationMode failed\n");
+                writeBool(false);
+                return -1;
             }
             for (nTry = 0; nTry < 5; ++nTry)
             {
@@ -329,7 +333,7 @@ namespace benqCMD
             }
             return 0;
         }
-        static void _setMatrix(float[] imatrix)
+        static bool _setMatrix(float[] imatrix)
         {
             byte[] cmd = new byte[18];
 
@@ -346,7 +350,7 @@ namespace benqCMD
                     m -= 1.0f;
                 UInt32 uint16 = (UInt32)(m * 1024);
                 uint16 &= 0x3FFF;
-                if (uint16 == 0)
+                if (uint16 == 0 && !hasInt)
                     neg = false;
                 byte hibyte = (byte)((uint16 >> 3) & 0xFF);
                 byte lobyte = (byte)((uint16 & 0x7) << 5);
@@ -382,9 +386,10 @@ namespace benqCMD
             {
                 Elog("***error: _setMatrix failed\n");
             }
+            return success;
         }
 
-        static void _setMatrixRaw1(float[] imatrix)
+        static bool _setMatrixRaw1(float[] imatrix)
         {
             byte[] cmd = new byte[18];
 
@@ -415,6 +420,7 @@ namespace benqCMD
             {
                 Elog("***error: _setMatrix failed\n");
             }
+            return success;
         }
 
         static void _getMatrix(out float[] omatrix)
@@ -434,6 +440,8 @@ namespace benqCMD
                         bool neg = (lobyte & 0x1) == 1;
                         UInt32 mi = ((UInt32)hibyte << 3) + (UInt32)(lobyte >> 5);
                         omatrix[k] = neg ? -(float)mi / 1024.0f : (float)mi / 1024.0f;
+                        if (k == 0 || k == 4 || k == 8)
+                            omatrix[k] += 1.0f;
                     }
                     success = true;
                     break;
@@ -457,8 +465,7 @@ namespace benqCMD
                     break;
                 m[idx++] = (float)getDouble(line);
             }
-            _setMatrix(m);
-            writeBool(true);
+            writeBool(_setMatrix(m));
             return 0;
          }
         public static int setMatrixRaw1(String str)
@@ -473,8 +480,7 @@ namespace benqCMD
                     break;
                 m[idx++] = (float)getDouble(line);
             }
-            _setMatrixRaw1(m);
-            writeBool(true);
+            writeBool(_setMatrixRaw1(m));
             return 0;
         }
 
@@ -509,7 +515,7 @@ namespace benqCMD
             {
                 Elog("***error: _setMatrix failed\n");
             }
-            writeBool(true);
+            writeBool(success);
             return 0;
         }
 
@@ -668,7 +674,13 @@ namespace benqCMD
             string ret = "";
             foreach (string lut in setList)
             {
-                ret += getLUTPage(lut);
+                string page = getLUTPage(lut);
+                if (page == "")
+                {
+                    writeBool(false);
+                    return 1;
+                }
+                ret += page;
             }
             writeString(ret);
             return 0;
@@ -771,11 +783,13 @@ namespace benqCMD
                 return 1;
             }
             string[] setList = lutList.Split('_');
+            bool success = true;
             foreach (string lut in setList)
             {
-                setLUTPage(lut);
+                success &= (setLUTPage(lut) == 0);
             }
-            return 0; 
+            writeBool(success);
+            return success ? 0 : -1;
         }
         public static int setLUTPage(String lutList)
         {
@@ -963,8 +977,8 @@ namespace benqCMD
                 Elog((gammaType == false) ? "pre gamma failure...\n" : "post gamma failure...\n");
             }
             log("-------------------Done Setting LUT Page...\n");
-            writeBool(true);
-            return 0;
+            writeBool(!success);
+            return success ? -1 : 0;
         }
         public static int getLUTInfo(string dummy)
         {
