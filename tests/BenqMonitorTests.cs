@@ -30,7 +30,9 @@ public class BenqMonitorTests
     [Theory]
     [InlineData("setBrightness", "getBrightness", "37", "37")]
     [InlineData("setGains", "getGains", "90 95 99", "90 95 99")]
-    [InlineData("setMatrix", "getMatrix", "1.5\n0.25\n-0.125\n0\n1\n0\n0\n0\n0.5", "0.5 0.25 -0.125 0 0 0 0 0 -0.5")]
+    [InlineData("setMatrix", "getMatrix", "1.5\n0.25\n-0.125\n0\n1\n0\n0\n0\n0.5", "1.5 0.25 -0.125 0 1 0 0 0 0.5")]
+    // a magnitude of one after the diagonal's offset keeps its sign
+    [InlineData("setMatrix", "getMatrix", "0\n-1\n0\n0\n1\n0\n0\n0\n1", "0 -1 0 0 1 0 0 0 1")]
     public void SetValueIsReadBack(string set, string get, string value, string expected)
     {
         Assert.Equal("1", Call(set, value));
@@ -38,11 +40,11 @@ public class BenqMonitorTests
     }
 
     [Fact]
-    public void ClearGamutMatrixZeroesIt()
+    public void ClearGamutMatrixResetsItToIdentity()
     {
         Call("setMatrix", "0.5\n0.25\n0\n0\n1\n0\n0\n0\n1");
         Call("clearGamutMatrix", "");
-        Assert.Equal("0 0 0 0 0 0 0 0 0", Call("getMatrix", ""));
+        Assert.Equal("1 0 0 0 1 0 0 0 1", Call("getMatrix", ""));
     }
 
     [Fact]
@@ -65,6 +67,8 @@ public class BenqMonitorTests
     [InlineData("setLUTPages", "")]
     [InlineData("setLUTPage", "2052\n128\n1\n17\n0A0B")]   // 2052 entries of 128 fill pages 0 to 16
     [InlineData("setLUTPage", "2052\n128\n3\n0\n0A0B")]
+    [InlineData("setLUTPage", "4096\n128\n1\n20\n0A0B")]   // in range for 4096 entries, refused by the monitor
+    [InlineData("setLUTPages", "2052\n128\n3\n0\n0A0B_2052\n128\n1\n0\n0A0B")]   // a bad page before a good one
     public void SetLUTRefusesABadList(string command, string value)
     {
         Assert.Equal("0", Call(command, value));

@@ -186,7 +186,7 @@ namespace BENQMonitor
             return -1;
         }
 
-        private static void _setMatrix(float[] imatrix)
+        private static bool _setMatrix(float[] imatrix)
         {
             byte[] br = new byte[18];
             for (int i = 0; i < 9; ++i)
@@ -213,7 +213,7 @@ namespace BENQMonitor
 
 
                 u = u & 0x3FFF;
-                if (u == 0)
+                if (u == 0 && !carry)
                     minus = false;
                 byte hi = (byte)((u >> 3) & 0xFF);
                 byte lo = (byte)((u & 0x7) << 5);
@@ -252,6 +252,7 @@ namespace BENQMonitor
             {
                 log("***error: _setMatrix failed\n");
             }
+            return !error;
         }
 
         private static void _getMatrix(out float[] omatrix)
@@ -272,6 +273,8 @@ namespace BENQMonitor
                         UInt32 u = ((UInt32)hi) << 3;
                         u += (UInt32)(lo >> 5);
                         omatrix[i] = sign ? (float)(-u) / ((float)1024) : (float)(u) / ((float)1024);
+                        if (i == 0 || i == 4 || i == 8)
+                            omatrix[i] += 1;
                     }
                     error = false;
                     break;
@@ -297,8 +300,7 @@ namespace BENQMonitor
                 }
                 imatrix[i++] = (float)System.Convert.ToDouble(v);
             }
-            _setMatrix(imatrix);
-            writeBool(true);
+            writeBool(_setMatrix(imatrix));
             return 0;
         }
 
@@ -442,11 +444,13 @@ namespace BENQMonitor
             }
 
             string[] sl = lutList.Split('_');
+            bool b = true;
             foreach (string sll in sl)
             {
-                setLUTPage(sll);
+                b &= (setLUTPage(sll) == 0);
             }
-            return 0;
+            writeBool(b);
+            return b ? 0 : -1;
         }
 
         public static int setLUTPage(string lutList)
@@ -563,9 +567,9 @@ namespace BENQMonitor
             }
             log("-------------------Done Setting LUT Page...\n");
 
-            writeBool(true);
+            writeBool(!error);
 
-            return 0;
+            return error ? -1 : 0;
         }
         public static int getLUTInfo(string dummy)
         {
@@ -695,6 +699,8 @@ namespace BENQMonitor
                     if (error == true)
                     {
                         System.Console.WriteLine("post gamma failure...");
+                        stOut.Close();
+                        return -1;
                     }
 
                     if (readLut == null)
