@@ -20,11 +20,12 @@ public class FtdiUtilityTests
 
     [Theory]
     [InlineData(0x1F0)]    // crosses from page 0x100 into 0x200
-    [InlineData(0x2FFF0)]  // address bits 16 and 17 ride in the device byte
+    [InlineData(0x2FFF0)]  // address bits 16 and 17 ride in the device byte, of the read too
     public void EepromReadsBackWhatWasWrittenAcrossAPage(int address)
     {
         CUSBI2C_FTDI_232H adapter = new CUSBI2C_FTDI_232H();
-        byte[] data = Enumerable.Range(0, 40).Select(i => (byte)(address + 7 * i)).ToArray();
+        // 1000 bytes take some 90 ms to read at 100 kHz, longer than AfterWriteDelay
+        byte[] data = Enumerable.Range(0, 1000).Select(i => (byte)(address + 7 * i)).ToArray();
 
         Assert.True(adapter.EEPROM_WriteEx(0xA0, address, ref data, data.Length));
         byte[] read;
@@ -34,6 +35,7 @@ public class FtdiUtilityTests
         Assert.Equal(data, read);
         string log = File.ReadAllText(Path.Combine(Application.StartupPath, "Log", "Log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt"));
         Assert.Contains("0x" + (address + 0x10).ToString("X2"), log);
+        Assert.False(adapter.EEPROM_WriteEx(0xA0, address, ref data, data.Length));
     }
 
     [Fact]
@@ -54,7 +56,7 @@ public class FtdiUtilityTests
     [Fact]
     public void LogFileAppendsLinesTextAndSixteenBytesALine()
     {
-        string path = Path.GetTempFileName();
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "log.txt");   // in a folder not made yet
         LogFile log = new LogFile();
 
         log.WriteTextFile(path, "first");
@@ -63,6 +65,6 @@ public class FtdiUtilityTests
 
         Assert.Equal("first" + Environment.NewLine + "second 00 01 02 03 04 05 06 07 08 09 0A 0B 0C 0D 0E 0F " + Environment.NewLine + "10 ",
             File.ReadAllText(path));
-        File.Delete(path);
+        Directory.Delete(Path.GetDirectoryName(path), true);
     }
 }

@@ -2,10 +2,15 @@
  * Stand-in for FTDI's managed driver FTD2XX_NET, which no package registry serves. It holds only the
  * members that CUSBI2C_FTDI_232H calls. Behind them is a simulated FT232H: its device list holds one
  * FT232H, Write runs the MPSSE commands queued in the buffer, the bytes they answer wait for
- * GetRxBytesAvailable and Read, and Purge drops them. The chip's I2C bus carries a 24-series EEPROM
- * at 0xA0 and a DDC/CI display at 0x6E (I2CBus.cs).
+ * GetRxBytesAvailable and Read, and Purge drops them. Each answered byte arrives once the bits before
+ * it have been clocked at the rate the clock divisor sets. The chip's I2C bus carries a 24-series
+ * EEPROM at 0xA0 and a DDC/CI display at 0x6E (I2CBus.cs).
  */
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
 
 namespace FTD2XX_NET
 {
@@ -38,7 +43,12 @@ namespace FTD2XX_NET
         // One adapter is plugged in, so every driver object reaches the same bus and what it holds.
         private static readonly I2CBus Bus = new I2CBus();
 
-        private readonly Queue<byte> rxQueue = new Queue<byte>();
+        private static readonly Stopwatch Clock = Stopwatch.StartNew();
+
+        // Each answered byte with the time, in ms on Clock, at which it arrives.
+        private readonly Queue<KeyValuePair<double, byte>> rxQueue = new Queue<KeyValuePair<double, byte>>();
+        private double bitTime;
+        private double busFreeAt;
 
         public bool IsOpen { get; private set; }
 
@@ -103,15 +113,19 @@ namespace FTD2XX_NET
 
         public FT_STATUS GetRxBytesAvailable(ref uint rxQueueCount)
         {
-            rxQueueCount = (uint)rxQueue.Count;
+            rxQueueCount = (uint)rxQueue.TakeWhile(b => b.Key <= Clock.Elapsed.TotalMilliseconds).Count();
             return Status();
         }
 
+        // The read timeout is left infinite, so Read waits for the bytes asked for that are on their way.
         public FT_STATUS Read(byte[] dataBuffer, uint numBytesToRead, ref uint numBytesRead)
         {
             numBytesRead = 0;
-            while (numBytesRead < numBytesToRead && rxQueue.Count > 0)
-                dataBuffer[numBytesRead++] = rxQueue.Dequeue();
+            int count = (int)Math.Min(numBytesToRead, (uint)rxQueue.Count);
+            if (count > 0)
+                Thread.Sleep(TimeSpan.FromMilliseconds(Math.Max(0, rxQueue.ElementAt(count - 1).Key - Clock.Elapsed.TotalMilliseconds)));
+            while (numBytesRead < count)
+                dataBuffer[numBytesRead++] = rxQueue.Dequeue().Value;
             return Status();
         }
 
@@ -123,6 +137,7 @@ namespace FTD2XX_NET
         {
             if (!IsOpen)
                 return FT_STATUS.FT_DEVICE_NOT_OPENED;
+            double at = Math.Max(Clock.Elapsed.TotalMilliseconds, busFreeAt);
             int i = 0;
             while (i < numBytesToWrite)
             {
@@ -133,10 +148,16 @@ namespace FTD2XX_NET
                         Bus.SetPins(dataBuffer[i]);
                         i += 2;
                         break;
-                    case 0x82: // high byte pins, clock divisor, drive-zero mask: nothing on the bus
-                    case 0x86:
-                    case 0x9E:
+                    case 0x86: // clock divisor: 60 MHz / ((1 + divisor) x 2), three half periods a bit with three-phase clocking
+                        bitTime = ((dataBuffer[i] | dataBuffer[i + 1] << 8) + 1) / 20000.0;
+                        i += 2;
+                        break;
                     case 0x13: // bits clocked out: the master's acknowledge after a read
+                        at += (dataBuffer[i] + 1) * bitTime;
+                        i += 2;
+                        break;
+                    case 0x82: // high byte pins, drive-zero mask: nothing on the bus
+                    case 0x9E:
                         i += 2;
                         break;
                     case 0x84: // loopback, clock modes, send immediate
@@ -151,6 +172,7 @@ namespace FTD2XX_NET
                         {
                             int count = (dataBuffer[i] | dataBuffer[i + 1] << 8) + 1;
                             i += 2;
+                            at += count * 8 * bitTime;
                             for (int n = 0; n < count; n++)
                                 Bus.WriteByte(dataBuffer[i++]);
                         }
@@ -160,19 +182,20 @@ namespace FTD2XX_NET
                             int count = (dataBuffer[i] | dataBuffer[i + 1] << 8) + 1;
                             i += 2;
                             for (int n = 0; n < count; n++)
-                                rxQueue.Enqueue(Bus.ReadByte());
+                                rxQueue.Enqueue(new KeyValuePair<double, byte>(at += 8 * bitTime, Bus.ReadByte()));
                         }
                         break;
                     case 0x22: // one bit clocked in: the target's acknowledge, low when given
-                        i += 1;
-                        rxQueue.Enqueue((byte)(Bus.Acknowledged ? 0x00 : 0x01));
+                        at += (dataBuffer[i++] + 1) * bitTime;
+                        rxQueue.Enqueue(new KeyValuePair<double, byte>(at, (byte)(Bus.Acknowledged ? 0x00 : 0x01)));
                         break;
                     default:
-                        rxQueue.Enqueue(0xFA);
-                        rxQueue.Enqueue(opcode);
+                        rxQueue.Enqueue(new KeyValuePair<double, byte>(at, 0xFA));
+                        rxQueue.Enqueue(new KeyValuePair<double, byte>(at, opcode));
                         break;
                 }
             }
+            busFreeAt = at;
             numBytesWritten = numBytesToWrite;
             return FT_STATUS.FT_OK;
         }

@@ -67,8 +67,9 @@ namespace FTD2XX_NET
     }
 
     /// <summary>
-    /// 256 KB: address bits 16 and 17 ride in bits 1 and 2 of the device byte, then two address
-    /// bytes follow. A write wraps within its 256-byte page, a read runs on through the memory.
+    /// 256 KB: address bits 16 and 17 ride in bits 1 and 2 of the device byte, of a write and a
+    /// read alike, then a write's two address bytes follow. A write wraps within its 256-byte
+    /// page, a read runs on through the memory.
     /// </summary>
     internal class Eeprom : I2CTarget
     {
@@ -84,8 +85,7 @@ namespace FTD2XX_NET
         public override void Start(byte address)
         {
             headerBytes = 0;
-            if ((address & 0x01) == 0)
-                pointer = (address & 0x06) << 15;
+            pointer = (pointer & 0xFFFF) | (address & 0x06) << 15;
         }
 
         public override bool Write(byte value)

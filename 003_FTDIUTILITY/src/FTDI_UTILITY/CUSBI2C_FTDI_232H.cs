@@ -234,13 +234,15 @@ namespace FTDI_UTILITY
         int I2C_Speed;
         /// <summary>
         /// Counters shared by every USB call. dwNumBytesToSend is the write cursor into
-        /// OutputBuffer. dwNumBytesRead is left by FTDI_Send_And_Read_ACK for callers that then
-        /// check acknowledge bits.
+        /// OutputBuffer, and dwNumBytesToReply the reply bytes that the queued commands ask for.
+        /// dwNumBytesRead is left by FTDI_Send_And_Read_ACK for callers that then check
+        /// acknowledge bits.
         /// </summary>
         private uint dwNumBytesToRead;
         private uint dwNumBytesRead;
         private uint dwNumBytesToSend;
         private uint dwNumBytesSend;
+        private uint dwNumBytesToReply;
 
         /// <summary>
         /// Shared reply buffer of 65535 bytes. After FTDI_Send_And_Read_ACK it holds one byte per
@@ -333,13 +335,16 @@ namespace FTDI_UTILITY
 
         /// <summary>
         /// Appends one command byte at the dwNumBytesToSend cursor. Passing true first rewinds the
-        /// cursor to 0, which drops everything queued since the last write. Nothing reaches the
-        /// device until a caller hands OutputBuffer and the cursor to Write.
+        /// cursor and the reply count to 0, which drops everything queued since the last write.
+        /// Nothing reaches the device until a caller hands OutputBuffer and the cursor to Write.
         /// </summary>
         private void FTC_AddByteToOutputBuffer(byte dwOutputByte, bool bClearOutputBuffer) 
         {
         	if (bClearOutputBuffer)
+        	{
         		dwNumBytesToSend = 0;
+        		dwNumBytesToReply = 0;
+        	}
          		
         	OutputBuffer[dwNumBytesToSend] = (byte)(dwOutputByte & 0xff);
         	dwNumBytesToSend++;
@@ -494,6 +499,7 @@ namespace FTDI_UTILITY
             FTC_AddByteToOutputBuffer(MSB_RISING_EDGE_CLOCK_BIT_IN, false);//command for read bits byte on rising clock edge
             FTC_AddByteToOutputBuffer(0x00, false);//length of 0x00,means 1 bit
             FTC_AddByteToOutputBuffer(SEND_ANSWER_BACK_IMMEDIATE, false);
+            dwNumBytesToReply++;
         }
 
 
@@ -519,13 +525,15 @@ namespace FTDI_UTILITY
                 FTC_AddByteToOutputBuffer(0x00, false);//length of 0x00,means 1 bit
                 FTC_AddByteToOutputBuffer(SEND_ANSWER_BACK_IMMEDIATE, false);
             }
+            dwNumBytesToReply += (uint)data.Length;
         }
 
         /// <summary>
         /// Flushes the queued batch in one Write, then waits AfterWriteDelay ms. It polls up to 500
-        /// times, 1 ms apart, for any reply byte, then reads the bytes available at that moment
-        /// into InputBuffer. With the default delay the wait runs from about 40 to about 540 ms.
-        /// Returns 1 when at least one byte was read.
+        /// times, 1 ms apart, for a first reply byte, then reads the whole reply of
+        /// dwNumBytesToReply bytes into InputBuffer, waiting, with the infinite read timeout, for
+        /// those still on their way. With the default delay the wait for the first byte runs from
+        /// about 40 to about 540 ms. Returns 1 when the whole reply was read.
         /// </summary>
         private int FTDI_Send_And_Read_ACK()
         {
@@ -558,10 +566,10 @@ namespace FTDI_UTILITY
                 return 0;
             }
 
-            // Reads only the count just reported, and leaves that number in dwNumBytesRead for the
+            // Reads the count the batch asks for, and leaves that number in dwNumBytesRead for the
             // caller's acknowledge checks.
-            F_STATUS = tFTDI232H.Read(InputBuffer, dwNumBytesToRead, ref dwNumBytesRead);
-            if ((F_STATUS != FTD2XX_NET.FTDI.FT_STATUS.FT_OK) || (dwNumBytesRead == 0))
+            F_STATUS = tFTDI232H.Read(InputBuffer, dwNumBytesToReply, ref dwNumBytesRead);
+            if ((F_STATUS != FTD2XX_NET.FTDI.FT_STATUS.FT_OK) || (dwNumBytesRead < dwNumBytesToReply))
             {
                 if (debugMsg == 1)
                     DEBUG.WriteTextFile(LogPath, DateTime.Now.ToString("HH:mm:ss") + "\t[ERROR] Send command and no ack feedback.");
@@ -606,6 +614,7 @@ namespace FTDI_UTILITY
 
                 FTC_AddByteToOutputBuffer(SEND_ANSWER_BACK_IMMEDIATE, false);
             }
+            dwNumBytesToReply += (uint)DataLength;
         }
 
         /// <summary>
@@ -625,7 +634,9 @@ namespace FTDI_UTILITY
             string deviceInfo = "";
             bool bDeviceFound = false;
 
-            // Create new instance of the FTDI device class     
+            // Create new instance of the FTDI device class, closing the one an earlier Open held
+            if (tFTDI232H != null)
+                Close();
             tFTDI232H = new FTD2XX_NET.FTDI();
             // Room for 15 entries. Slots the list does not fill stay null, and the loop skips
             // them.
@@ -1087,7 +1098,7 @@ namespace FTDI_UTILITY
             for (int i = 0; i < DataLength; i++)
                 ReadBuffer[i] = InputBuffer[i + 1];
 
-            if (ret == 0)
+            if (ret == 0 || (InputBuffer[0] & 0x01) != 0)
             {
                 return 0;
             }
@@ -1110,14 +1121,20 @@ namespace FTDI_UTILITY
             int roBufLen;
 
             roBufLen = Send_Bad_Command();
+            tFTDI232H.Purge(FT_PURGE_RX | FT_PURGE_TX);
             I2C_Start();
             byte WriteAddr = (byte)(DeviceAddr | I2C_WR);
 
             I2C_Send_Byte_And_Check_ACK(WriteAddr);
             I2C_Send_Byte_And_Check_ACK(StartAddr);
+            I2C_Stop();
 
-            // I2C_Start clears OutputBuffer on its first step, so the batch written later begins
-            // from this second start condition.
+            // I2C_Start clears OutputBuffer on its first step, so the address phase is sent
+            // before the second start condition.
+            ret = FTDI_Send_And_Read_ACK();
+            if (ret == 0 || ((InputBuffer[0] | InputBuffer[1]) & 0x01) != 0)
+                return 0;
+
             I2C_Start();
             WriteAddr = (byte)(DeviceAddr | I2C_RD);
             I2C_Send_Byte_And_Check_ACK(WriteAddr);
@@ -1130,7 +1147,7 @@ namespace FTDI_UTILITY
             for (int i = 0; i < Length; i++)
                 ReadArray[i] = InputBuffer[i + 1];
 
-            if (ret == 0)
+            if (ret == 0 || (InputBuffer[0] & 0x01) != 0)
             {
                 return 0;
             }
@@ -1192,6 +1209,7 @@ namespace FTDI_UTILITY
             int roBufLen;
 
             roBufLen = Send_Bad_Command();
+            tFTDI232H.Purge(FT_PURGE_RX | FT_PURGE_TX);
 
             byte[] tempCMD = new byte[3];
             // The caller's DeviceAddr is replaced here, so this form always targets 0xA0-based
@@ -1205,16 +1223,18 @@ namespace FTDI_UTILITY
             tempCMD[2] = (byte)(StartAddr & 0xFF);
 
             // The first transaction only sets the chip's address pointer and ends with a stop. The
-            // second, after the next I2C_Start, reads from that pointer.
+            // second, after the next I2C_Start, reads from that pointer, in the same block.
             I2C_Start();
             I2C_Send_Muliti_Byte_And_Check_ACK(tempCMD);
 
             I2C_Stop();
 
             ret = FTDI_Send_And_Read_ACK();
+            if (ret == 0 || ((InputBuffer[0] | InputBuffer[1] | InputBuffer[2]) & 0x01) != 0)
+                return 0;
 
             I2C_Start();
-            byte ReadAddr = (byte)(DeviceAddr | I2C_RD);
+            byte ReadAddr = (byte)(tempCMD[0] | I2C_RD);
             I2C_Send_Byte_And_Check_ACK(ReadAddr);
 
             I2C_Read_Bytes_Send_NACK(Length);
@@ -1227,7 +1247,7 @@ namespace FTDI_UTILITY
             for (int i = 0; i < Length; i++)
                 ReadArray[i] = InputBuffer[i + 1];
 
-            if (ret == 0)
+            if (ret == 0 || (InputBuffer[0] & 0x01) != 0)
             {
                 return 0;
             }
@@ -1287,7 +1307,7 @@ namespace FTDI_UTILITY
         /// <summary>
         /// Splits pCmd into chunks that never cross a 256-byte page boundary and writes each
         /// through the int-address EEPROM_IIC_Write. The byte count comes from pCmd.Length. Returns
-        /// true once the loop has finished.
+        /// true when every chunk was written and acknowledged.
         /// </summary>
         public bool EEPROM_WriteEx(byte pDEVAdd, int pWORDAdd, ref byte[] pCmd, int dwNumDataBytesToWrite)
         {
@@ -1318,6 +1338,7 @@ namespace FTDI_UTILITY
             int tempLength = Math.Min(retDataLen, remainder);
 
             int cnt = 0;
+            bool bWriteOK = true;
 
             if (debugMsg == 1)
             {
@@ -1332,6 +1353,7 @@ namespace FTDI_UTILITY
                     data[i] = pCmd[OffSetAdd + i];
 
                 WriteNum = EEPROM_IIC_Write(pDEVAdd, tempAdd, (int)data.Length, ref data);
+                bWriteOK &= (WriteNum == 1);
 
                 if (debugMsg == 1)
                 {
@@ -1382,7 +1404,7 @@ namespace FTDI_UTILITY
                 DEBUG.WriteTextFile(LogPath, DateTime.Now.ToString("HH:mm:ss") + "\t============Write EEPROM  End============");
             }
 
-            return true;
+            return bWriteOK;
         }
 
         public bool EEPROM_ReadEx(byte pDEVAdd, int Add, int dwNumDataBytesToRead, out byte[] pReadbuffer)

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace LogFile_utility
 {
@@ -45,8 +44,9 @@ namespace LogFile_utility
 
         private void DetectDirectory(string FilePath)
         {
-            if (!Directory.Exists(Application.StartupPath + "\\Log"))
-                Directory.CreateDirectory(Application.StartupPath + "\\Log");
+            string folder = Path.GetDirectoryName(Path.GetFullPath(FilePath));
+            if (!Directory.Exists(folder))
+                Directory.CreateDirectory(folder);
         }
     }
 }
