@@ -35,7 +35,7 @@ public class FtdiUtilityTests
         Assert.Equal(data, read);
         string log = File.ReadAllText(Path.Combine(Application.StartupPath, "Log", "Log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt"));
         Assert.Contains("0x" + (address + 0x10).ToString("X2"), log);
-        Assert.False(adapter.EEPROM_WriteEx(0xA0, address, ref data, data.Length));
+        Assert.False(adapter.EEPROM_WriteEx(0xA0, address, ref data, data.Length));   // its chunks fail once closed
     }
 
     [Fact]
