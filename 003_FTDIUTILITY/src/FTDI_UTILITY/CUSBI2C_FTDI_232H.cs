@@ -48,11 +48,6 @@ namespace FTDI_UTILITY
         private const int FAST_MODE = 2;
         private const int STRETCH_DATA_MODE = 4;
 
-        /// <summary>
-        /// FTC_FAILED_TO_COMPLETE_COMMAND is also read as the plain number 20. It is the repeat
-        /// count of the second loop in I2C_Start and the length in milliseconds of the pause after
-        /// each clock-divisor write.
-        /// </summary>
         private const int FTC_FAILED_TO_COMPLETE_COMMAND = 20;
         private const int FTC_FAILED_TO_SYNCHRONIZE_DEVICE_MPSSE = 21;
         private const int FTC_INVALID_DEVICE_NAME_INDEX = 22;
@@ -346,18 +341,18 @@ namespace FTDI_UTILITY
         		dwNumBytesToReply = 0;
         	}
          		
-        	OutputBuffer[dwNumBytesToSend] = (byte)(dwOutputByte & 0xff);
+        	OutputBuffer[dwNumBytesToSend] = dwOutputByte;
         	dwNumBytesToSend++;
         }
         
         // Init FTDI Device Setting
-        private int MPSSE_Settings(int temp)
+        private int MPSSE_Settings(int ClockSpeed)
         {
             // Maps the stored value to the divisor actually sent: 2999 gives 1999, 299 gives 199,
             // 145 gives 99, and anything else gives 199. The 16-bit divisor goes out low byte
             // first, so 1999 (0x07CF) is sent as 0xCF then 0x07.
             int divisor;
-            switch (temp)
+            switch (ClockSpeed)
             {
                 case 2999:
                     divisor = 1999;
@@ -435,7 +430,7 @@ namespace FTDI_UTILITY
 
             // Second loop: 20 copies of both lines low. The clock drops, ready for the first data
             // bit.
-            for (int i = 0; i < FTC_FAILED_TO_COMPLETE_COMMAND; i++)
+            for (int i = 0; i < 20; i++)
             {
                 FTC_AddByteToOutputBuffer(SET_DATA_BITS_LOW_BYTE, false);
                 FTC_AddByteToOutputBuffer(0xfc, false);
@@ -909,7 +904,7 @@ namespace FTDI_UTILITY
 
             // Pauses 20 ms, then drains whatever the setup produced, so the first transaction's
             // reply starts from an empty queue.
-            Sleep(FTC_FAILED_TO_COMPLETE_COMMAND);// Wait some time
+            Sleep(20);// Wait some time
             F_STATUS = tFTDI232H.GetRxBytesAvailable(ref dwNumBytesToRead); // Check receive buffer          
             if (F_STATUS != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
             {
@@ -929,9 +924,8 @@ namespace FTDI_UTILITY
                     DEBUG.WriteTextFile(LogPath, DateTime.Now.ToString("HH:mm:ss") + "\t[ERROR]Read InputBuffer fail");
             }
 
-            // The literal values equal DEVICE_READ_TIMEOUT_INFINITE and DEVICE_WRITE_TIMEOUT, so
-            // this repeats the earlier setting. Failure is only logged.
-            F_STATUS = tFTDI232H.SetTimeouts(0, 5000);       //Set Read timeout to infinite and Write timeout to 5 seconds
+            // This repeats the earlier setting. Failure is only logged.
+            F_STATUS = tFTDI232H.SetTimeouts(DEVICE_READ_TIMEOUT_INFINITE, DEVICE_WRITE_TIMEOUT);       //Set Read timeout to infinite and Write timeout to 5 seconds
             if (F_STATUS != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
             {
                 if (debugMsg == 1)
@@ -981,7 +975,7 @@ namespace FTDI_UTILITY
                 return 0;
             }
 
-            Sleep(FTC_FAILED_TO_COMPLETE_COMMAND);
+            Sleep(20);
 
             return 1;
         }
@@ -1016,11 +1010,11 @@ namespace FTDI_UTILITY
         public int DDCCI_CMD(byte[] CMD)
         {
             int ret = 0;
-            int roBufLen;
+            int badCmdRet;
 
             //Construct the entire command
             byte[] tempCMD = new byte[4 + CMD.Length];
-            byte temp = 0;
+            byte checksum = 0;
 
             tempCMD[0] = 0x6E;
             tempCMD[1] = 0x51;
@@ -1035,14 +1029,14 @@ namespace FTDI_UTILITY
             // 0x6E^0x51=0x3F, ^0x82=0xBD, ^0x01=0xBC, ^0x10=0xAC, and the result fills the last
             // slot.
             for (int i = 0; i < tempCMD.Length - 1; i++)
-                temp = (byte)(temp ^ tempCMD[i]);
+                checksum = (byte)(checksum ^ tempCMD[i]);
 
-            tempCMD[3 + CMD.Length] = (byte)(temp);
+            tempCMD[3 + CMD.Length] = checksum;
 
             // The bad command goes out first, and Purge then empties both queues. This drops its
             // echo and any stale bytes before the transaction starts.
-            roBufLen = Send_Bad_Command();
-            if (roBufLen == 0)
+            badCmdRet = Send_Bad_Command();
+            if (badCmdRet == 0)
                 return 0;
 
             F_STATUS = tFTDI232H.Purge(FT_PURGE_RX | FT_PURGE_TX);
@@ -1118,9 +1112,9 @@ namespace FTDI_UTILITY
         private int EEPROM_IIC_Read(byte DeviceAddr, byte StartAddr, int Length, ref byte[] ReadArray)
         {
             int ret = 0;
-            int roBufLen;
+            int badCmdRet;
 
-            roBufLen = Send_Bad_Command();
+            badCmdRet = Send_Bad_Command();
             tFTDI232H.Purge(FT_PURGE_RX | FT_PURGE_TX);
             I2C_Start();
             byte WriteAddr = (byte)(DeviceAddr | I2C_WR);
@@ -1164,9 +1158,9 @@ namespace FTDI_UTILITY
         private int EEPROM_IIC_Write(byte DeviceAddr, byte StartAddr, int Length, ref byte[] WriteArray)
         {
             int ret = 0;
-            int roBufLen;
+            int badCmdRet;
 
-            roBufLen = Send_Bad_Command();
+            badCmdRet = Send_Bad_Command();
             byte WriteAddr = (byte)(DeviceAddr | I2C_WR);
 
             // WriteArray.Length decides how many data bytes follow the two header bytes.
@@ -1206,9 +1200,9 @@ namespace FTDI_UTILITY
         private int EEPROM_IIC_Read(byte DeviceAddr, int StartAddr, int Length, ref byte[] ReadArray)
         {
             int ret = 0;
-            int roBufLen;
+            int badCmdRet;
 
-            roBufLen = Send_Bad_Command();
+            badCmdRet = Send_Bad_Command();
             tFTDI232H.Purge(FT_PURGE_RX | FT_PURGE_TX);
 
             byte[] tempCMD = new byte[3];
@@ -1261,7 +1255,6 @@ namespace FTDI_UTILITY
         {
 
             int ret = 0;
-            int roBufLen;
 
             byte[] EEPROM = new byte[3];
             // As in the read form, the device byte is always built from 0xA0.
@@ -1352,7 +1345,7 @@ namespace FTDI_UTILITY
                 for (int i = 0; i < tempLength; i++)
                     data[i] = pCmd[OffSetAdd + i];
 
-                WriteNum = EEPROM_IIC_Write(pDEVAdd, tempAdd, (int)data.Length, ref data);
+                WriteNum = EEPROM_IIC_Write(pDEVAdd, tempAdd, data.Length, ref data);
                 bWriteOK &= (WriteNum == 1);
 
                 if (debugMsg == 1)
