@@ -30,7 +30,7 @@ namespace BENQMonitor
 
         private static bool writeBool(bool v)
         {
-            return writeInt((v == true) ? 1 : 0);
+            return writeInt(v ? 1 : 0);
         }
 
         private static bool writeString(string str)
@@ -51,7 +51,7 @@ namespace BENQMonitor
             string s = "";
             for (int i = 0; i < v.Length; ++i)
             {
-                s += "" + v[i].ToString();
+                s += v[i].ToString();
                 s += " ";
             }
             StreamWriter retf = new StreamWriter(mCacheFilePath);
@@ -65,7 +65,7 @@ namespace BENQMonitor
             string s = "";
             for (int i = 0; i < v.Length; ++i)
             {
-                s += "" + v[i].ToString();
+                s += v[i].ToString();
                 s += " ";
             }
             StreamWriter retf = new StreamWriter(mCacheFilePath);
@@ -79,7 +79,7 @@ namespace BENQMonitor
             string s = "";
             for (int i = 0; i < v.Length; ++i)
             {
-                s += "" + v[i].ToString();
+                s += v[i].ToString();
                 s += " ";
             }
             StreamWriter retf = new StreamWriter(mCacheFilePath);
@@ -113,10 +113,10 @@ namespace BENQMonitor
 
         public static int connect(string dummy)
         {
-            byte[] byXN = null;
+            byte[] byDNAVersion = null;
             for (int i = 0; i < 5; ++i)
             {
-                if (DDCCI.Get_DNAVersion(ref byXN) == true)
+                if (DDCCI.Get_DNAVersion(ref byDNAVersion) == true)
                 {
                     writeBool(true);
                     return 0;
@@ -159,7 +159,7 @@ namespace BENQMonitor
                         return 0;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
                 System.Threading.Thread.Sleep(30);
@@ -197,13 +197,13 @@ namespace BENQMonitor
                     v = v - 1;
                 }
 
-                bool minus = (v < 0) ? true : false;
+                bool minus = v < 0;
                 if (minus == true)
                 {
                     v = -v;
                 }
 
-                bool carry = (v >= 1) ? true : false;
+                bool carry = v >= 1;
                 if (carry == true)
                 {
                     v = v - 1;
@@ -268,11 +268,10 @@ namespace BENQMonitor
                     {
                         byte hi = br[i * 2 + 1];
                         byte lo = br[i * 2];
-                        bool sign = ((lo & 0x1) == 0x1) ? true : false;
-                        bool neg = ((hi & 0x80) == 0x80) ? true : false;
+                        bool sign = (lo & 0x1) == 0x1;
                         UInt32 u = ((UInt32)hi) << 3;
                         u += (UInt32)(lo >> 5);
-                        omatrix[i] = sign ? (float)(-u) / ((float)1024) : (float)(u) / ((float)1024);
+                        omatrix[i] = sign ? -u / 1024f : u / 1024f;
                         if (i == 0 || i == 4 || i == 8)
                             omatrix[i] += 1;
                     }
@@ -443,11 +442,11 @@ namespace BENQMonitor
                 return 1;
             }
 
-            string[] sl = lutList.Split('_');
+            string[] setList = lutList.Split('_');
             bool b = true;
-            foreach (string sll in sl)
+            foreach (string lut in setList)
             {
-                b &= (setLUTPage(sll) == 0);
+                b &= (setLUTPage(lut) == 0);
             }
             writeBool(b);
             return b ? 0 : -1;
@@ -469,7 +468,7 @@ namespace BENQMonitor
                 writeBool(false);
                 return -1;
             }
-            int gammaEntrySize = (int)getInt(s);
+            int gammaEntrySize = getInt(s);
 
             s = sr.ReadLine();
             if (s == null)
@@ -483,7 +482,7 @@ namespace BENQMonitor
 
             int gammaTotalSize = gammaEntrySize;
             int gamTypeFactor = (gammaEntrySize == 0x804) ? 4 : 0;
-            int gammaEntryPer1024 = (int)gammaTotalSize / xfer;
+            int gammaEntryPer1024 = gammaTotalSize / xfer;
 
             double check = gammaTotalSize % xfer;
             if (check > 0.0) ++gammaEntryPer1024;
@@ -609,7 +608,6 @@ namespace BENQMonitor
             {
                 sw.WriteLine(str);
                 sw.Close();
-                return;
             }
         }
 
