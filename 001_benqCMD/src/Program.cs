@@ -207,7 +207,7 @@ namespace benqCMD
             {
                 idx = int.Parse(v);
             }
-            catch(System.FormatException fe)
+            catch(System.FormatException)
             {
                 Elog("***error: parsing setCalibrationModeIndex failed\n");
                 writeBool(false);
@@ -236,7 +236,7 @@ namespace benqCMD
             {
                 calMode = int.Parse(v);
             }
-            catch (System.FormatException fe)
+            catch (System.FormatException)
             {
                 Elog("***error: parsing setCalibrationMode failed\n");
                 writeBool(false);
@@ -273,7 +273,7 @@ namespace benqCMD
                         return 0;
                     }
                 }
-                catch(Exception e)
+                catch(Exception)
                 {
                 }
                 System.Threading.Thread.Sleep(DELAY_BETWEEN_TRIES);
@@ -439,7 +439,7 @@ namespace benqCMD
 
                         bool neg = (lobyte & 0x1) == 1;
                         UInt32 mi = ((UInt32)hibyte << 3) + (UInt32)(lobyte >> 5);
-                        omatrix[k] = neg ? -(float)mi / 1024.0f : (float)mi / 1024.0f;
+                        omatrix[k] = neg ? -mi / 1024.0f : mi / 1024.0f;
                         if (k == 0 || k == 4 || k == 8)
                             omatrix[k] += 1.0f;
                     }
@@ -608,7 +608,7 @@ namespace benqCMD
             bool success = false;
             for (int tries = 0; tries < 5; ++tries)
             {
-                if (DDCCI.Set_Brightness((int)brightness) == true)
+                if (DDCCI.Set_Brightness(brightness) == true)
                 {
                     success = true;
                     break;
@@ -625,7 +625,6 @@ namespace benqCMD
         public static int getGains(string dummy)
         {
             byte[] gainsArray = { 100, 100, 100 };
-            int offset = 0;
             for (int tries = 0; tries < 5; ++tries)
             {
                 if (DDCCI.Get_CalModeRGBGain(out gainsArray) == true)
@@ -894,7 +893,7 @@ namespace benqCMD
                 }
             }
             while (bufferSize < pageSize);
-            bool success=true;
+            bool failed=true;
             for(int tries = 0; tries < 7; ++tries)
             {
                 bool setSuccess = false;
@@ -908,7 +907,7 @@ namespace benqCMD
                 }
                 if (setSuccess == true)
                 {
-                    success = false;
+                    failed = false;
 
                     // BenQ requests delay between successive writes
                     System.Threading.Thread.Sleep(delay);   // very IMPORTANT, it will cause inconsistence between read and write issues
@@ -917,7 +916,7 @@ namespace benqCMD
                     if (pageIndex == 0 && idx == 0)
                     {
                         // BenQ needs more delay before re-reading LUT
-                        success = true;
+                        failed = true;
                         byte[] readbackBuffer = new byte[buffer.Length];
                         Elog("Ready to re-read LUT\n");
                         System.Threading.Thread.Sleep(3000);
@@ -934,12 +933,12 @@ namespace benqCMD
                         System.Threading.Thread.Sleep(delay);
                         if (setSuccess == true)
                         {
-                            success = false;
+                            failed = false;
                             for (int i = 0; i < readbackBuffer.Length; ++i)
                             {
                                 if (readbackBuffer[i] != buffer[i])
                                 {
-                                    success = true;
+                                    failed = true;
                                     break;
                                 }
 
@@ -958,7 +957,7 @@ namespace benqCMD
                             Elog(info + "\n");
 
                         }
-                        if (success == true)
+                        if (failed == true)
                         {
                             continue;
                         }
@@ -972,13 +971,13 @@ namespace benqCMD
                 }
                 System.Threading.Thread.Sleep(delay);
             }
-            if (success)
+            if (failed)
             {
                 Elog((gammaType == false) ? "pre gamma failure...\n" : "post gamma failure...\n");
             }
             log("-------------------Done Setting LUT Page...\n");
-            writeBool(!success);
-            return success ? -1 : 0;
+            writeBool(!failed);
+            return failed ? -1 : 0;
         }
         public static int getLUTInfo(string dummy)
         {
