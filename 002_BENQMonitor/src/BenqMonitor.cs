@@ -313,36 +313,36 @@ namespace BENQMonitor
 
         public static int clearGamutMatrix(string dummy)
         {
-            byte[] br = new byte[18];
+            byte[] bytes = new byte[18];
             int rr = 0;
             int rg = 0;
             int rb = 0;
             int gr = 0;
             int gg = 0;
             int gb = 0;
-            int br_ = 0;
+            int br = 0;
             int bg = 0;
             int bb = 0;
-            br[0] = (byte)(rr & 0xF);
-            br[1] = (byte)((rr & 0xF0) >> 8);
-            br[2] = (byte)(rg & 0xF);
-            br[3] = (byte)((rg & 0xF0) >> 8);
-            br[4] = (byte)(rb & 0xF);
-            br[5] = (byte)((rb & 0xF0) >> 8);
-            br[6] = (byte)(gr & 0xF);
-            br[7] = (byte)((gr & 0xF0) >> 8);
-            br[8] = (byte)(gg & 0xF);
-            br[9] = (byte)((gg & 0xF0) >> 8);
-            br[10] = (byte)(gb & 0xF);
-            br[11] = (byte)((gb & 0xF0) >> 8);
-            br[12] = (byte)(br_ & 0xF);
-            br[13] = (byte)((br_ & 0xF0) >> 8);
-            br[14] = (byte)(bg & 0xF);
-            br[15] = (byte)((bg & 0xF0) >> 8);
-            br[16] = (byte)(bb & 0xF);
-            br[17] = (byte)((bb & 0xF0) >> 8);
+            bytes[0] = (byte)(rr & 0xF);
+            bytes[1] = (byte)((rr & 0xF0) >> 8);
+            bytes[2] = (byte)(rg & 0xF);
+            bytes[3] = (byte)((rg & 0xF0) >> 8);
+            bytes[4] = (byte)(rb & 0xF);
+            bytes[5] = (byte)((rb & 0xF0) >> 8);
+            bytes[6] = (byte)(gr & 0xF);
+            bytes[7] = (byte)((gr & 0xF0) >> 8);
+            bytes[8] = (byte)(gg & 0xF);
+            bytes[9] = (byte)((gg & 0xF0) >> 8);
+            bytes[10] = (byte)(gb & 0xF);
+            bytes[11] = (byte)((gb & 0xF0) >> 8);
+            bytes[12] = (byte)(br & 0xF);
+            bytes[13] = (byte)((br & 0xF0) >> 8);
+            bytes[14] = (byte)(bg & 0xF);
+            bytes[15] = (byte)((bg & 0xF0) >> 8);
+            bytes[16] = (byte)(bb & 0xF);
+            bytes[17] = (byte)((bb & 0xF0) >> 8);
 
-            bool wr = DDCCI.Set_CalModeGamutMatrix(br);
+            bool wr = DDCCI.Set_CalModeGamutMatrix(bytes);
             wr &= DDCCI.Set_CalModeGamutMatrixToEEPROM();
             if (wr == false)
             {
@@ -711,8 +711,8 @@ namespace BENQMonitor
 
                         for (int lutIdx = 0; lutIdx < transferEntry; lutIdx += 2)
                         {
-                            string ss1 = readLut[lutIdx].ToString("X2") + readLut[lutIdx + 1].ToString("X2");
-                            stOut.WriteLine(ss1);
+                            string entry = readLut[lutIdx].ToString("X2") + readLut[lutIdx + 1].ToString("X2");
+                            stOut.WriteLine(entry);
 
                         }
                         if (posLut >= postGammaEntry) break;
