@@ -1130,8 +1130,8 @@ namespace FTDI_UTILITY
                 return 0;
 
             I2C_Start();
-            WriteAddr = (byte)(DeviceAddr | I2C_RD);
-            I2C_Send_Byte_And_Check_ACK(WriteAddr);
+            byte ReadAddr = (byte)(DeviceAddr | I2C_RD);
+            I2C_Send_Byte_And_Check_ACK(ReadAddr);
 
             I2C_Read_Bytes_Send_NACK(Length);
 
